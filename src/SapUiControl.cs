@@ -663,11 +663,12 @@ namespace RPA.Sap
                 if (!string.IsNullOrEmpty(tPath))
                 {
                     string lastNodeKey = element.GetKeyByTreePath(tPath);
+                    firstNode = null;
                     if (m_tree.GetNodeChildrenCount(lastNodeKey) > 0)
                     {
                         // Builds the path of the first child from the node's own path, separated
                         // by a backslash; for example, node path "2" gives "2\1". If the node has
-                        // no children, enumeration starts from the top instead.
+                        // no children, it has no child selectors.
                         string nodepath = $@"{m_tree.GetNodePathByKey(lastNodeKey)}\{1}";
                         firstNode = m_tree.GetNodeKeyByPath(nodepath);
                     }
@@ -1129,9 +1130,9 @@ namespace RPA.Sap
             string source = value;
             if (bAppend)
             {
-                // The new value goes before the existing text; for example, value "ab" with
-                // existing text "cd" gives "abcd".
-                source = source + (string)element.Invoke("Text", null);
+                // The new value goes after the existing text; for example, value "ab" with
+                // existing text "cd" gives "cdab".
+                source = (string)element.Invoke("Text", null) + source;
             }
             element.Invoke("Text", new object[] { source });
         }
@@ -1178,15 +1179,18 @@ namespace RPA.Sap
             string[] p2 = s2id.Split('/');
 
             List<string> commonParent = new List<string>();
-            // Segments are compared position by position, not as a prefix, so matches after a
-            // mismatch are kept too. For example, "/a/b/c" and "/a/x/c" give "/a/c". Ids that
-            // start with "/" always share the leading empty segment, so retCode becomes 0 for
-            // them.
+            // Segments are compared as a prefix, up to the first mismatch. For example, "/a/b/c"
+            // and "/a/x/c" give "/a". Ids that start with "/" always share the leading empty
+            // segment, so retCode becomes 0 for them.
             for (int j = 0; j < p1.Length && j < p2.Length; ++ j)
             {
                 if (p1[j] == p2[j])
                 {
                     commonParent.Add(p1[j]);
+                }
+                else
+                {
+                    break;
                 }
             }
 
@@ -1525,9 +1529,8 @@ namespace RPA.Sap
 
             JArray ancestors = new JArray();
 
-            // Called with the default useProxy, so the root lookup goes through the pipe even when
-            // this method already runs on the remote side.
-            string rootId = GetRootElementId(hWnd);
+            // The root lookup runs where this method runs, never back through the pipe.
+            string rootId = GetRootElementId(hWnd, false);
             
             // The element itself comes first, with its full selector entry used as both the cache
             // id and the attributes.

@@ -22,7 +22,7 @@ namespace RPA.Sap.Examples
             try
             {
                 object result = method.Invoke(SapUiControl.Instance, values);
-                Console.WriteLine(JsonConvert.SerializeObject(result, Formatting.Indented));
+                Console.WriteLine(JsonConvert.SerializeObject(result));
                 return 0;
             }
             catch (TargetInvocationException e)

@@ -100,7 +100,12 @@ namespace RPA.Common.Library.SystemExt
             }
             catch (Exception e)
             {
-                Exception cause = e is TargetInvocationException ? e.InnerException : e;
+                // The error that the call itself raised, not reflection's wrappers around it.
+                Exception cause = e;
+                while (cause is TargetInvocationException)
+                {
+                    cause = cause.InnerException;
+                }
                 response["error"] = $"{cause.GetType().FullName}: {cause.Message}";
             }
             return response;

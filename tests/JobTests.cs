@@ -212,6 +212,8 @@ namespace RPA.Sap.Tests
             Exception error = Assert.Throws<Exception>(() => Sap.GetElementValue(MainWindow, Selector(UserArea + "/txtNONE")));
 
             Assert.Contains("could not be found", error.Message);
+            Exception wrapped = Assert.Throws<Exception>(() => Sap.SetElementSelectedItems(MainWindow, Selector(UserArea + "/cmbCOUNTRY"), "Italy"));
+            Assert.Contains("no entry Italy", wrapped.Message);
         }
     }
 }

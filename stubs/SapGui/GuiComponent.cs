@@ -105,6 +105,9 @@ namespace Interop.SAPFEWSELib
         public GuiVComponent GuiFocus { get; internal set; }
     }
 
+    /// <summary>
+    /// The scripting engine: its connections, and every component by id.
+    /// </summary>
     public class GuiApplication : GuiComponent
     {
         public GuiComponentCollection Connections => children;
@@ -118,11 +121,17 @@ namespace Interop.SAPFEWSELib
         }
     }
 
+    /// <summary>
+    /// A connection to a SAP system: its sessions.
+    /// </summary>
     public class GuiConnection : GuiComponent
     {
         public GuiComponentCollection Sessions => children;
     }
 
+    /// <summary>
+    /// A session: its windows.
+    /// </summary>
     public class GuiSession : GuiComponent
     {
         public GuiComponentCollection Children => children;
@@ -133,6 +142,9 @@ namespace Interop.SAPFEWSELib
         public GuiFrameWindow ActiveWindow => children.OfType<GuiFrameWindow>().LastOrDefault();
     }
 
+    /// <summary>
+    /// A check box, on while Selected.
+    /// </summary>
     public class GuiCheckBox : GuiVComponent
     {
         public bool Selected { get; set; }

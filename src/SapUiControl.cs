@@ -1328,8 +1328,8 @@ namespace RPA.Sap
                         JArray r_gridArray = new JArray();
 
                         // Only visible rows are read, and headers are plain column indices. A cell
-                        // whose read fails is logged and left out, so that row can be shorter than
-                        // the header list.
+                        // whose read fails is logged and contributes "", so each row keeps one entry
+                        // per column.
                         int rowCount = tableControl.VisibleRowCount;
                         int colCount = tableControl.Columns.Count;
                         for (int i = 0; i < colCount; ++ i)
@@ -1352,6 +1352,7 @@ namespace RPA.Sap
                                 catch (Exception e)
                                 {
                                     Logger.Error(e, "OnExtractDataByPattern出错");
+                                    rowArray.Add("");
                                 }
                             }
                             r_gridArray.Add(rowArray);

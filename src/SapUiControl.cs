@@ -134,10 +134,10 @@ namespace RPA.Sap
                         try
                         {
                             ///< 修改为优先调用GuiComponentCollection类型的对象
-                            GuiComponentCollection c = (GuiComponentCollection)component.GetType().InvokeMember("Children", BindingFlags.InvokeMethod, null, component, null);
-                            if (c != null)
+                            GuiComponentCollection children = (GuiComponentCollection)component.GetType().InvokeMember("Children", BindingFlags.InvokeMethod, null, component, null);
+                            if (children != null)
                             {
-                                foreach (var t in c)
+                                foreach (var t in children)
                                 {
                                     GuiComponent child = (GuiComponent)t;
                                     comQueue.Enqueue(child);
@@ -366,13 +366,13 @@ namespace RPA.Sap
             GuiComponent parent = element.Component.Parent;
             if (parent != null)
             {
-                JObject p_jsonObject = new JObject();
-                p_jsonObject["id"] = new JObject();
-                p_jsonObject["id"]["value"] = parent.Id;
+                JObject parentObject = new JObject();
+                parentObject["id"] = new JObject();
+                parentObject["id"]["value"] = parent.Id;
 
-                JArray p_jsonArray = new JArray();
-                p_jsonArray.Add(p_jsonObject);
-                return p_jsonArray;
+                JArray parentSelector = new JArray();
+                parentSelector.Add(parentObject);
+                return parentSelector;
             }
 
             return null;
@@ -446,22 +446,22 @@ namespace RPA.Sap
                 {
                     Rect rect = SapUiHelper.GetComponentRect(element.Component);
 
-                    GuiTree m_tree = element.Component as GuiTree;
+                    GuiTree tree = element.Component as GuiTree;
                     // Item names in the tree are the column indices as strings ("0", "1", ...), so
                     // the header count bounds the item loop below.
-                    int headerCount = (m_tree.GetColumnHeaders() as GuiCollection).Cast<string>().ToList().Count;
+                    int headerCount = (tree.GetColumnHeaders() as GuiCollection).Cast<string>().ToList().Count;
 
-                    foreach (var key in m_tree.GetAllNodeKeys())
+                    foreach (var key in tree.GetAllNodeKeys())
                     {
-                        string nodekeystr = (string)key;
+                        string nodeKey = (string)key;
 
                         // Only nodes with a positive height are reported. Items with empty text
                         // are skipped, so the number of entries does not match nodes × columns.
-                        if (m_tree.GetNodeHeight(nodekeystr) > 0)
+                        if (tree.GetNodeHeight(nodeKey) > 0)
                         {
                             for (int i = 0; i < headerCount; ++ i)
                             {
-                                string item_text = m_tree.GetItemText(nodekeystr, i.ToString());
+                                string item_text = tree.GetItemText(nodeKey, i.ToString());
                                 if (!string.IsNullOrEmpty(item_text))
                                 {
                                     JObject node = new JObject();
@@ -472,10 +472,10 @@ namespace RPA.Sap
                                     // origin is added. For example, a tree at X=100 with an item
                                     // left offset of 20 gives x = 120. Width and height are used
                                     // as they are.
-                                    item_rect["x"] = (int)rect.X + m_tree.GetItemLeft(nodekeystr, i.ToString());
-                                    item_rect["y"] = (int)rect.Y + m_tree.GetItemTop(nodekeystr, i.ToString());
-                                    item_rect["width"] = m_tree.GetItemWidth(nodekeystr, i.ToString());
-                                    item_rect["height"] = m_tree.GetItemHeight(nodekeystr, i.ToString());
+                                    item_rect["x"] = (int)rect.X + tree.GetItemLeft(nodeKey, i.ToString());
+                                    item_rect["y"] = (int)rect.Y + tree.GetItemTop(nodeKey, i.ToString());
+                                    item_rect["width"] = tree.GetItemWidth(nodeKey, i.ToString());
+                                    item_rect["height"] = tree.GetItemHeight(nodeKey, i.ToString());
                                     node["rect"] = item_rect;
                                     texts.Add(node);
                                 }
@@ -496,24 +496,24 @@ namespace RPA.Sap
                 {
                     Rect rect = SapUiHelper.GetComponentRect(element.Component);
 
-                    GuiGridView GridView = element.Component as GuiGridView;
-                    int rowCount = GridView.RowCount;
-                    int colCount = GridView.ColumnCount;
+                    GuiGridView gridView = element.Component as GuiGridView;
+                    int rowCount = gridView.RowCount;
+                    int colCount = gridView.ColumnCount;
                     for (int i = 0; i < rowCount; ++ i)
                     {
                         for (int j = 0; j < colCount; ++ j)
                         {
                             // ColumnOrder yields column ids in display order, and cells are
                             // addressed by that id, not by the index j.
-                            string colName = GridView.ColumnOrder[j];
+                            string colName = gridView.ColumnOrder[j];
                             JObject node = new JObject();
-                            node["text"] = GridView.GetCellValue(i, colName);
+                            node["text"] = gridView.GetCellValue(i, colName);
 
                             JObject item_rect = new JObject();
-                            item_rect["x"] = (int)rect.X + GridView.GetCellLeft(i, colName);
-                            item_rect["y"] = (int)rect.Y + GridView.GetCellTop(i, colName);
-                            item_rect["width"] = GridView.GetCellWidth(i, colName);
-                            item_rect["height"] = GridView.GetCellHeight(i, colName);
+                            item_rect["x"] = (int)rect.X + gridView.GetCellLeft(i, colName);
+                            item_rect["y"] = (int)rect.Y + gridView.GetCellTop(i, colName);
+                            item_rect["width"] = gridView.GetCellWidth(i, colName);
+                            item_rect["height"] = gridView.GetCellHeight(i, colName);
                             node["rect"] = item_rect;
 
                             texts.Add(node);
@@ -568,13 +568,13 @@ namespace RPA.Sap
                         try
                         {
                             ///< 修改为优先调用GuiComponentCollection类型的对象
-                            GuiComponentCollection e_children = (GuiComponentCollection)com.GetType().InvokeMember("Children", BindingFlags.InvokeMethod, null, com, null);
-                            if (e_children != null)
+                            GuiComponentCollection children = (GuiComponentCollection)com.GetType().InvokeMember("Children", BindingFlags.InvokeMethod, null, com, null);
+                            if (children != null)
                             {
-                                foreach (var child in e_children)
+                                foreach (var child in children)
                                 {
-                                    GuiComponent child_com = (GuiComponent)child;
-                                    comQueue.Enqueue(child_com);
+                                    GuiComponent childComponent = (GuiComponent)child;
+                                    comQueue.Enqueue(childComponent);
                                 }
                             }
                         }
@@ -655,22 +655,22 @@ namespace RPA.Sap
                 childrenJson["retCode"] = 0;
                 JArray children = new JArray();
 
-                GuiTree m_tree = element.Component as GuiTree;
+                GuiTree tree = element.Component as GuiTree;
                 // Without a tpath, enumeration starts at the first top-level node, whose path is
                 // "1".
-                string firstNode = m_tree.GetNodeKeyByPath("1");
+                string firstNode = tree.GetNodeKeyByPath("1");
 
                 if (!string.IsNullOrEmpty(tPath))
                 {
                     string lastNodeKey = element.GetKeyByTreePath(tPath);
                     firstNode = null;
-                    if (m_tree.GetNodeChildrenCount(lastNodeKey) > 0)
+                    if (tree.GetNodeChildrenCount(lastNodeKey) > 0)
                     {
                         // Builds the path of the first child from the node's own path, separated
                         // by a backslash; for example, node path "2" gives "2\1". If the node has
                         // no children, it has no child selectors.
-                        string nodepath = $@"{m_tree.GetNodePathByKey(lastNodeKey)}\{1}";
-                        firstNode = m_tree.GetNodeKeyByPath(nodepath);
+                        string nodepath = $@"{tree.GetNodePathByKey(lastNodeKey)}\{1}";
+                        firstNode = tree.GetNodeKeyByPath(nodepath);
                     }
                 }
 
@@ -694,7 +694,7 @@ namespace RPA.Sap
 
                         try
                         {
-                            node = m_tree.GetNextNodeKey(node);
+                            node = tree.GetNextNodeKey(node);
                         }
                         catch (Exception)
                         {
@@ -754,11 +754,11 @@ namespace RPA.Sap
 
                     foreach (var c in children)
                     {
-                        GuiComponent c1 = (GuiComponent)c;
+                        GuiComponent childComponent = (GuiComponent)c;
                         JObject child_json = (JObject)lastSelector.DeepClone();
                         // Only the id is replaced, so keys such as row or tpath from the caller's
                         // selector are copied onto every child.
-                        child_json["id"]["value"] = c1.Id;
+                        child_json["id"]["value"] = childComponent.Id;
                         childrenArray.Add(child_json);
                     }
 
@@ -801,7 +801,7 @@ namespace RPA.Sap
 
             if (element.isTree)
             {
-                GuiTree m_tree = element.Component as GuiTree;
+                GuiTree tree = element.Component as GuiTree;
                 if (!string.IsNullOrEmpty(tPath))
                 {
                     string node = element.GetKeyByTreePath(tPath);
@@ -810,11 +810,11 @@ namespace RPA.Sap
                     // given or the item text is empty.
                     if (!string.IsNullOrEmpty(item))
                     {
-                        textValue = m_tree.GetItemText(node, item);
+                        textValue = tree.GetItemText(node, item);
                     }
                     if (string.IsNullOrEmpty(textValue))
                     {
-                        textValue = m_tree.GetNodeTextByKey(node);
+                        textValue = tree.GetNodeTextByKey(node);
                     }
                     valueJson["value"] = textValue;
                     return valueJson;
@@ -881,7 +881,7 @@ namespace RPA.Sap
 
             if (element.isTree)
             {
-                GuiTree m_tree = element.Component as GuiTree;
+                GuiTree tree = element.Component as GuiTree;
                 // A tree selector without tpath falls through and returns the whole tree control's
                 // rectangle.
                 if (!string.IsNullOrEmpty(tPath))
@@ -889,17 +889,17 @@ namespace RPA.Sap
                     string node = element.GetKeyByTreePath(tPath);
                     if (!string.IsNullOrEmpty(item))
                     {
-                        rectangle.Left = (int)rect.X + m_tree.GetItemLeft(node, item);
-                        rectangle.Top = (int)rect.Y + m_tree.GetItemTop(node, item);
-                        rectangle.Width = m_tree.GetItemWidth(node, item);
-                        rectangle.Height = m_tree.GetItemHeight(node, item);
+                        rectangle.Left = (int)rect.X + tree.GetItemLeft(node, item);
+                        rectangle.Top = (int)rect.Y + tree.GetItemTop(node, item);
+                        rectangle.Width = tree.GetItemWidth(node, item);
+                        rectangle.Height = tree.GetItemHeight(node, item);
                     }
                     else
                     {
-                        rectangle.Left = (int)rect.X + m_tree.GetNodeLeft(node);
-                        rectangle.Top = (int)rect.Y + m_tree.GetNodeTop(node);
-                        rectangle.Width = m_tree.GetNodeWidth(node);
-                        rectangle.Height = m_tree.GetNodeHeight(node);
+                        rectangle.Left = (int)rect.X + tree.GetNodeLeft(node);
+                        rectangle.Top = (int)rect.Y + tree.GetNodeTop(node);
+                        rectangle.Width = tree.GetNodeWidth(node);
+                        rectangle.Height = tree.GetNodeHeight(node);
                     }
                     return rectangle;
                 }
@@ -1288,8 +1288,8 @@ namespace RPA.Sap
                 if (element.isTable)
                 {
                     JObject data = new JObject();
-                    JArray columsArray = new JArray();
-                    JArray r_gridArray = new JArray();
+                    JArray columnsArray = new JArray();
+                    JArray gridArray = new JArray();
 
                     // Headers are the column ids in display order, and each grid row lists cell
                     // values in that same order.
@@ -1298,9 +1298,9 @@ namespace RPA.Sap
                     for (int j = 0; j < colCount; ++ j)
                     {
                         string colName = (element.Component as GuiGridView).ColumnOrder[j]; ;
-                        columsArray.Add(colName);
+                        columnsArray.Add(colName);
                     }
-                    data.Add("headers", columsArray);
+                    data.Add("headers", columnsArray);
 
                     for (int i = 0; i < rowCount; ++ i)
                     {
@@ -1310,9 +1310,9 @@ namespace RPA.Sap
                             string colName = (element.Component as GuiGridView).ColumnOrder[j];
                             rowArray.Add((element.Component as GuiGridView).GetCellValue(i, colName));
                         }
-                        r_gridArray.Add(rowArray);
+                        gridArray.Add(rowArray);
                     }
-                    data.Add("grid", r_gridArray);
+                    data.Add("grid", gridArray);
 
                     retJson["data"] = data;
                 }
@@ -1324,8 +1324,8 @@ namespace RPA.Sap
                     if (tableControl != null)
                     {
                         JObject data = new JObject();
-                        JArray columsArray = new JArray();
-                        JArray r_gridArray = new JArray();
+                        JArray columnsArray = new JArray();
+                        JArray gridArray = new JArray();
 
                         // Only visible rows are read, and headers are plain column indices. A cell
                         // whose read fails is logged and contributes "", so each row keeps one entry
@@ -1334,9 +1334,9 @@ namespace RPA.Sap
                         int colCount = tableControl.Columns.Count;
                         for (int i = 0; i < colCount; ++ i)
                         {
-                            columsArray.Add(i);
+                            columnsArray.Add(i);
                         }
-                        data.Add("headers", columsArray);
+                        data.Add("headers", columnsArray);
 
                         for (int i = 0; i < rowCount; ++ i)
                         {
@@ -1355,10 +1355,10 @@ namespace RPA.Sap
                                     rowArray.Add("");
                                 }
                             }
-                            r_gridArray.Add(rowArray);
+                            gridArray.Add(rowArray);
                         }
 
-                        data.Add("grid", r_gridArray);
+                        data.Add("grid", gridArray);
 
                         retJson["data"] = data;
                     }
@@ -1367,20 +1367,20 @@ namespace RPA.Sap
             else
             {
                 ///< 修改为优先调用GuiComponentCollection类型的对象
-                GuiComponentCollection e_children = (GuiComponentCollection)element.Invoke("Children", null);
+                GuiComponentCollection children = (GuiComponentCollection)element.Invoke("Children", null);
                 // retCode stays 1 and no data key is added when the control exposes no Children
                 // collection.
                 retJson["retCode"] = 1;
 
-                if (e_children != null)
+                if (children != null)
                 {
                     retJson["retCode"] = 0;
                     JObject data = new JObject();
-                    JArray columsArray = new JArray();
-                    JArray r_gridArray = new JArray();
-                    data.Add("headers", columsArray);
+                    JArray columnsArray = new JArray();
+                    JArray gridArray = new JArray();
+                    data.Add("headers", columnsArray);
 
-                    foreach (var ele in e_children)
+                    foreach (var ele in children)
                     {
                         GuiComponent guiCom = (GuiComponent)ele;
                         // A child whose Text cannot be read contributes "", so the grid keeps one
@@ -1394,10 +1394,10 @@ namespace RPA.Sap
                         {
                             Logger.Error(e, "OnExtractDataByPattern出错 !isTable");
                         }
-                        r_gridArray.Add(text);
+                        gridArray.Add(text);
                     }
 
-                    data.Add("grid", r_gridArray);
+                    data.Add("grid", gridArray);
                     retJson["data"] = data;
                 }
             }
@@ -1547,12 +1547,12 @@ namespace RPA.Sap
             // matches, the last entry is the empty leading segment.
             for (int j = arr.Length - 1; j > 0; j --)
             {
-                string UniqId =  string.Join("/", arr, 0, j);
-                ancestors.Add(new JObject() { {"cacheId", new JObject() { { "id", UniqId } } }, 
-                                          {"selectorAttributes", new JObject() { { "id", UniqId } }},
+                string ancestorId = string.Join("/", arr, 0, j);
+                ancestors.Add(new JObject() { {"cacheId", new JObject() { { "id", ancestorId } } }, 
+                                          {"selectorAttributes", new JObject() { { "id", ancestorId } }},
                                           {"otherAttributes", new JObject() }
                                 });
-                if (UniqId == rootId)
+                if (ancestorId == rootId)
                 {
                     break;
                 }

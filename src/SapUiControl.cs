@@ -1146,7 +1146,6 @@ namespace RPA.Sap
         /// <param name="attrValue"></param>
         public void SetElementAttribute(IntPtr hWnd, UiElementSelector selector, string attrName, string attrValue)
         {
-            return;
         }
 
         /// <summary>
@@ -1297,7 +1296,7 @@ namespace RPA.Sap
                     int colCount  = (element.Component as GuiGridView).ColumnCount;
                     for (int j = 0; j < colCount; ++ j)
                     {
-                        string colName = (element.Component as GuiGridView).ColumnOrder[j]; ;
+                        string colName = (element.Component as GuiGridView).ColumnOrder[j];
                         columnsArray.Add(colName);
                     }
                     data.Add("headers", columnsArray);
@@ -1427,7 +1426,6 @@ namespace RPA.Sap
             List<GuiConnection> connections = SapHelper.GetApplication(hWnd).Connections.Cast<GuiConnection>().ToList();
             JObject result = new JObject();
 
-            List<GuiComponent> minElements = new List<GuiComponent>();
             foreach (var item in connections)
             {
                 foreach (var s in item.Sessions.Cast<GuiSession>().ToList())
@@ -1453,10 +1451,6 @@ namespace RPA.Sap
                             break;
                         }
                     }
-                }
-                if (minElements.Count > 0)
-                {
-                    break;
                 }
             }
             return (string)result["id"];

@@ -1426,18 +1426,18 @@ namespace RPA.Sap
             List<GuiConnection> connections = SapHelper.GetApplication(hWnd).Connections.Cast<GuiConnection>().ToList();
             JObject result = new JObject();
 
-            foreach (var item in connections)
+            foreach (var connection in connections)
             {
-                foreach (var s in item.Sessions.Cast<GuiSession>().ToList())
+                foreach (var session in connection.Sessions.Cast<GuiSession>().ToList())
                 {
                     RECT lpRect = new RECT();
                     CSharpUser32Api.GetWindowRect(hWnd, ref lpRect);
                     Rect originRect = new Rect(lpRect.left, lpRect.top, lpRect.Width, lpRect.Height);
 
-                    var children = s.Children.Cast<GuiComponent>().ToList();
-                    if (s.ActiveWindow != null)
+                    var children = session.Children.Cast<GuiComponent>().ToList();
+                    if (session.ActiveWindow != null)
                     {
-                        children.Insert(0, s.ActiveWindow as GuiComponent);
+                        children.Insert(0, session.ActiveWindow as GuiComponent);
                     }
 
                     foreach (var child in children)
